@@ -677,7 +677,7 @@ namespace CNet
 					cdp.Clear();
 					cdp.WriteUInt(m_pac_idx++);
 					cdp.WriteUInt((uint)pServerName);
-					cdp.WriteShort((short)byteData.Length);
+					cdp.WriteUInt((uint)byteData.Length);
 					cdp.WriteBytes(byteData);
 
 					socket.SaveSendBuffer(cdp.ToBytes());
