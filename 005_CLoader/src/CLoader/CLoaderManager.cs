@@ -645,6 +645,8 @@ namespace CLoader
                             {
                                 waitSaveFiles.Add(loaderInfo.name, bytes);
                             }
+                            // Update may have gone idle during the download; it saves the file.
+                            CheckEnable(true);
                         }
                         LoadAssetFromAssetBundle(loaderInfo, bundle);
                     }
