@@ -120,7 +120,8 @@ namespace CNet
 					cacheBuf = recvNewBuf;
 				}
 
-				if (cacheBuf.Length <= PACKET_HEADER_SIZE)
+				// A header alone is a whole packet when its body is empty, as a heartbeat's is.
+				if (cacheBuf.Length < PACKET_HEADER_SIZE)
 				{
 					return -1;
 				}
@@ -130,7 +131,7 @@ namespace CNet
 				return 0;
 			}
 			
-			while (cacheBuf != null && cacheBuf.Length > PACKET_HEADER_SIZE)
+			while (cacheBuf != null && cacheBuf.Length >= PACKET_HEADER_SIZE)
 			{
 				byte[] len = new byte[4];
 				Array.Copy(cacheBuf, 8, len, 0, 4);
