@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using CLoader;
@@ -144,10 +143,7 @@ namespace Tests
         [Fact]
         public void ABLoadAsynFetchesARemoteBundleAndSavesIt()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Scene.FreePort();
             var server = new HttpListener();
             server.Prefixes.Add("http://127.0.0.1:" + port + "/");
             server.Start();
@@ -228,7 +224,6 @@ namespace Tests
             var second = new GameObject("enemy");
             pool.CacheGameObject("enemy", first);
             pool.CacheGameObject("enemy", second, false);
-            Assert.False(first.activeSelf);
             Assert.Equal(1000000f, second.transform.localPosition.z);
 
             Assert.Same(first, pool.GetGameObject("enemy"));

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -112,10 +110,7 @@ namespace Tests
         [Fact]
         public void AConnectThatNobodyAnswersTimesOut()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Scene.FreePort();
 
             Assert.True(net.AddSocketConnect("127.0.0.1", port));
             Assert.Equal(CONNECT_STATE.CON_SUCC, State(Await(CONNECT_TYPE.ING)));

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using CLoader;
 using UnityEngine;
 
@@ -42,6 +44,18 @@ namespace Tests
         }
 
         static void Assert(bool condition) => Xunit.Assert.True(condition, "not done after 50 frames");
+
+        /// <summary>
+        /// A loopback port where nothing listens.
+        /// </summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         /// <summary>
         /// Runs the action with standard error captured and returns what it logged there.

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -37,29 +35,20 @@ namespace Tests
         [Fact]
         public void SingletonMonoKeepsTheFirstAndDestroysADuplicate()
         {
-            var errors = new StringWriter();
-            TextWriter stderr = Console.Error;
-            Console.SetError(errors);
-            try
-            {
-                var go = new GameObject("hud");
-                Hud first = go.AddComponent<Hud>();
-                Hud second = new GameObject("hud2").AddComponent<Hud>();
+            var go = new GameObject("hud");
+            Hud first = go.AddComponent<Hud>();
+            Hud second = null;
+            string errors = Scene.Errors(() => second = new GameObject("hud2").AddComponent<Hud>());
 
-                Assert.True(Hud.Exists);
-                Assert.Same(first, Hud.Instance);
-                Assert.True(second == null);
-                Assert.Contains("Cannot have two instances", errors.ToString());
-                Assert.Same(go.transform, first.Reuse());
+            Assert.True(Hud.Exists);
+            Assert.Same(first, Hud.Instance);
+            Assert.True(second == null);
+            Assert.Contains("Cannot have two instances", errors);
+            Assert.Same(go.transform, first.Reuse());
 
-                UnityEngine.Object.Destroy(first);
-                Assert.False(Hud.Exists);
-                Assert.Null(Hud.Instance);
-            }
-            finally
-            {
-                Console.SetError(stderr);
-            }
+            UnityEngine.Object.Destroy(first);
+            Assert.False(Hud.Exists);
+            Assert.Null(Hud.Instance);
         }
     }
 }

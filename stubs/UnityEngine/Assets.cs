@@ -53,7 +53,7 @@ namespace UnityEngine
 
     public class AsyncOperation
     {
-        public bool isDone { get; internal set; } = true;
+        internal bool isDone { get; set; } = true;
     }
 
     public static class Resources

@@ -89,7 +89,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
 
         public Transform transform { get; }
-        public bool activeSelf { get; private set; } = true;
+        internal bool activeSelf { get; private set; } = true;
 
         private GameObject()
         {
