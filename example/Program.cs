@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using System.Threading;
 using CAStar;
 using CLoader;
@@ -38,8 +37,9 @@ namespace Example
             var scene = new GameObject("Main");
             CLoaderManager loader = scene.AddComponent<CLoaderManager>();
             CNetMonitor net = scene.AddComponent<CNetMonitor>();
-            Directory.CreateDirectory(CLoaderPath.GetABPathPersis());
-            File.WriteAllText(CLoaderPath.GetABPathPersis() + "hero.ab", "UnityFS\nAssets/Characters/Hero.prefab\n");
+            string bundles = CLoaderPath.GetABPathPersis();
+            Directory.CreateDirectory(bundles);
+            File.WriteAllText(bundles + "hero.ab", "UnityFS\nAssets/Characters/Hero.prefab\n");
             var server = new Stubs.GameServer(0);
 
             Console.WriteLine("ABLoadSync: " + loader.ABLoadSync<GameObject>("hero", false, false).name);

@@ -40,10 +40,8 @@ namespace Tests
         {
             for (int i = 0; i < 50 && !done(); i++)
                 StandIn.Frame();
-            Assert(done());
+            Xunit.Assert.True(done(), "not done after 50 frames");
         }
-
-        static void Assert(bool condition) => Xunit.Assert.True(condition, "not done after 50 frames");
 
         /// <summary>
         /// A loopback port where nothing listens.
