@@ -73,6 +73,10 @@ namespace Tests
                 new float[,] { { 0, 0, 0, 0 }, { 0, 0, 0, 0 }, { 1, 1, 1, 0.5f }, { 0, 0, 0, 0 }, { 0, 0, 0, 0 } }, new int[5, 4]);
             Assert.Contains("2,3", Cells(Find(0, 0, 4, 0)));
 
+            // The cheapest open cell goes first, so the path is a shortest one.
+            Load(6, 6, "2,3", "1,2");
+            Assert.Equal("4,4 3,4 2,4 1,3", Cells(Find(5, 4, 1, 3)));
+
             // No way through, or a wall at the end: no path.
             Load(5, 4, "2,0", "2,1", "2,2", "2,3");
             Assert.Null(Find(0, 0, 4, 0));
@@ -88,6 +92,12 @@ namespace Tests
             List<Vector3> path = Find(0, 1, 4, 1);
 
             Assert.Equal("1,1 4,1", Cells(path));
+
+            // Still the jump, not the way round through a gap, after a search that passed its landing cell.
+            Load(9, 4, "2,0", "2,1", "2,2");
+            grid.SetItemJump(1, 1, 3, 1, true);
+            Find(8, 3, 3, 0);
+            Assert.Equal("1,1 4,1", Cells(Find(0, 1, 4, 1)));
         }
 
         [Fact]
@@ -150,11 +160,12 @@ namespace Tests
         {
             Load(4, 4);
             var corner = new List<Vector3> { At(0, 0), At(1, 0), At(2, 0), At(2, 1), At(2, 2), At(2, 3) };
-            Assert.Equal("0,0 2,2 2,3", Cells(CAPathFloyd.Floyd(corner)));
+            Assert.Equal("0,0 2,3", Cells(CAPathFloyd.Floyd(corner)));
 
-            Load(4, 4, "1,1");
-            corner = new List<Vector3> { At(0, 0), At(1, 0), At(2, 0), At(2, 1), At(2, 2), At(2, 3) };
-            Assert.Equal("0,0 1,0 2,2 2,3", Cells(CAPathFloyd.Floyd(corner)));
+            // The last point sees 2,0 past the wall, and 2,0 then sees 0,0.
+            Load(5, 5, "2,2");
+            corner = new List<Vector3> { At(0, 0), At(1, 0), At(2, 0), At(3, 0), At(3, 1), At(3, 2), At(3, 3) };
+            Assert.Equal("0,0 2,0 3,3", Cells(CAPathFloyd.Floyd(corner)));
 
             Assert.True(CAPathMath.CompareGrid(new Vector3(1.2f, 5f, 3.9f), new Vector3(1.8f, 0f, 3.1f)));
             Assert.False(CAPathMath.CompareGrid(new Vector3(1.2f, 0f, 3.9f), new Vector3(2.1f, 0f, 3.9f)));

@@ -87,14 +87,12 @@ namespace CAStar {
             {
                 NodeItem node = openSet[0];
 
-                // Picks the lowest hCost among entries whose fCost is at most that of the current
-                // pick. This is not a strict lowest fCost choice: an entry with lower fCost but
-                // equal or higher hCost is skipped.
+                // Picks the lowest fCost; among equal fCost, the lowest hCost.
                 for (int i = 0, count = openSet.Count; i < count;i++ )
                 {
                     if(openSet[i].fCost <= node.fCost)
                     {
-                        if(openSet[i].hCost < node.hCost)
+                        if(openSet[i].fCost < node.fCost || openSet[i].hCost < node.hCost)
                         {
                             node = openSet[i];
                         }
@@ -164,10 +162,8 @@ namespace CAStar {
                         if (node.isJumpPoint)
                         {
                             NodeItem jtargetItem = CAPathGrid.GetInstance().GetItem(node.jumpTargetposX, node.jumpTargetposY);
-                            // Uses the landing cell's stored gCost, not the jump cell's. The
-                            // landing cell may never have been reached in this search, so its
-                            // gCost can be left over from an earlier one.
-                            newMovementCost = jtargetItem.gCost + jtargetItem.GetNeibourhoodCost(neibour);
+                            // The jump cell's gCost, with the step measured from the landing cell.
+                            newMovementCost = node.gCost + jtargetItem.GetNeibourhoodCost(neibour);
                         }
                         else
                         {

@@ -24,7 +24,7 @@ namespace CAStar {
             List<Vector3> turnPoints = path;
             int len = turnPoints.Count;
 
-            for (int i = len - 2; i >= 0; i--)
+            for (int i = len - 1; i >= 0; i--)
             {
                 for (int j = 0; j <= i - 2; j++)
                 {
@@ -35,8 +35,8 @@ namespace CAStar {
                             turnPoints.RemoveAt(t);
                         }
 
-                        // After the loop's i-- the scan resumes at j-1.
-                        i = j;
+                        // After the loop's i-- the scan resumes at j.
+                        i = j + 1;
                         len = turnPoints.Count;
                         break;
                     }
