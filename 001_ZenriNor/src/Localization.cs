@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -69,8 +70,8 @@ namespace ZenriNor
             if (string.IsNullOrEmpty(content) || nodeMap.Count == 0)
                 return content;
 
-            // Quotes, CR, LF and tab become two-character escapes before matching, so stored words
-            // must use the same escaped form to match them.
+            // Backslashes, quotes, CR, LF and tab become two-character escapes before matching, so
+            // stored words must use the same escaped form to match them.
             content = EscapeAtSign(content);
 
             sbCache2.Clear();
@@ -170,13 +171,11 @@ namespace ZenriNor
                 }
             }
 
-            // Unescaping also turns any literal backslash-n, backslash-t and similar already in
-            // the input into real control characters.
             return UnescapeAtSign(sbCache2.ToString());
         }
 
-        public static string EscapeAtSign(string unescapedStr) => unescapedStr.Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
-        public static string UnescapeAtSign(string escapedStr) => escapedStr.Replace("\\\"", "\"").Replace("\\r", "\r").Replace("\\n", "\n").Replace("\\t", "\t");
+        public static string EscapeAtSign(string unescapedStr) => unescapedStr.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
+        public static string UnescapeAtSign(string escapedStr) => Regex.Replace(escapedStr, @"\\([\\""rnt])", m => m.Value[1] == 'r' ? "\r" : m.Value[1] == 'n' ? "\n" : m.Value[1] == 't' ? "\t" : m.Groups[1].Value);
 
         public static byte[] ToBinary()
         {
