@@ -117,6 +117,15 @@ namespace Tests
 
             Assert.Equal(new[] { "hero:Hero:p1", "hero:Hero:p2", "ghost:null:" }, calls);
             Assert.Same(assets[0], assets[1]);
+
+            // An asset that its bundle lacks comes back null, the second time too.
+            Scene.WriteBundle(editor + "crate.ab", "Assets/Box.prefab");
+            for (int i = 4; i <= 5; i++)
+            {
+                loader.ABLoadAsyn<GameObject>("crate", Call, LoadType.Com, false, false);
+                Scene.Frames(() => calls.Count == i);
+            }
+            Assert.Equal("crate:null:", calls[4]);
         }
 
         [Fact]
@@ -271,6 +280,9 @@ namespace Tests
             Application.platform = RuntimePlatform.WindowsPlayer;
             Assert.Equal(Scene.Root + "/assets/", CLoaderPath.GetABPathPersis());
             Assert.Equal(data + "/StreamingAssets/assets/", CLoaderPath.GetABPathStreaming(true));
+
+            Application.platform = RuntimePlatform.OSXPlayer;
+            Assert.Equal("file://" + data + "/x.ab", CLoaderPath.FormatPrefix(data + "/x.ab"));
 
             Assert.True(CLoaderPath.IsUrl("HTTPS://host/x.ab"));
             Assert.False(CLoaderPath.IsUrl(""));

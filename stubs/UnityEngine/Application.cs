@@ -8,6 +8,8 @@ namespace UnityEngine
     {
         WindowsEditor,
         WindowsPlayer,
+        OSXPlayer,
+        LinuxPlayer,
         IPhonePlayer,
         Android
     }

@@ -361,8 +361,15 @@ namespace CLoader
             }
             catch
             {
-                // On any exception the error is only logged and the method returns null.
+                // On any exception the error is logged, the call's count is given back and the
+                // method returns null.
                 DebugLog("LoadSync(); AssetBundle at path: " + path + "is can not be load", LogType.Error);
+                if (syncBundleRefs.ContainsKey(path) && --syncBundleRefs[path] == 0)
+                {
+                    syncBundles[path].Unload(false);
+                    syncBundles.Remove(path);
+                    syncBundleRefs.Remove(path);
+                }
             }
             return target as T;
         }
@@ -513,15 +520,15 @@ namespace CLoader
                 foreach (KeyValuePair<string, byte[]> kvp in waitSaveFiles)
                 {
                     string path = string.Format("{0}{1}{2}", CLoaderPath.GetABPathPersis(), kvp.Key, CLoaderPath.EXTENSION_ASSET);
-                    // A file that already exists is not overwritten.
+                    // A file that already exists is not overwritten, but its entry goes all the same.
                     if (!File.Exists(path))
                     {
                         File.WriteAllBytes(path, kvp.Value);
-                        // Removing during the foreach is followed at once by break, so the
-                        // enumeration does not continue after the change.
-                        waitSaveFiles.Remove(kvp.Key);
-                        break;
                     }
+                    // Removing during the foreach is followed at once by break, so the
+                    // enumeration does not continue after the change.
+                    waitSaveFiles.Remove(kvp.Key);
+                    break;
                 }
             }
 
@@ -558,10 +565,12 @@ namespace CLoader
                         loadingNum++;
                         // After more than 100 * m_maxLoading consecutive deferrals (500 with the
                         // default 5), the load is started anyway so the queue cannot stall; this
-                        // start does not take a slot or add to m_loadingAssets.
+                        // start takes a slot and marks the name as any other does.
                         if (loadingNum > 100 * m_maxLoading)
                         {
                             loadingNum = 0;
+                            m_curLoading++;
+                            m_loadingAssets.Add(loaderInfo.name);
                             StartCoroutine(LoadAssetBundleAsyn(loaderInfo));
                         }
                         else

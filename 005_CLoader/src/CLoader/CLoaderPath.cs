@@ -183,6 +183,10 @@ namespace CLoader
                     strSourPath = string.Format("{0}{1}", "file://", strPath);
                 }
             }
+            else if (Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.LinuxPlayer)
+            {
+                strSourPath = string.Format("{0}{1}", "file://", strPath);
+            }
 
             return strSourPath;
         }

@@ -254,7 +254,7 @@ namespace CLoader
             else
             {
                 UnityEngine.Object objExist = mTempObjPool[key];
-                if (!objExist.Equals(obj))
+                if (objExist != null && !objExist.Equals(obj))
                 {
                     Debug.LogError("Cache Temp Object Error : key is exist " + key + " = " + objExist.GetType());
                     GameObject.DestroyImmediate(objExist, true);
