@@ -26,6 +26,7 @@ namespace Tests
         public void Dispose()
         {
             Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+            Application.platform = RuntimePlatform.WindowsEditor;
             net.Release();
             server.Stop();
         }
@@ -80,6 +81,13 @@ namespace Tests
             Assert.Equal(body.ToBytes(), first.ToBytes());
             Assert.Equal(1235u, second.servantname);
             Assert.Equal(body.ToBytes(), second.ToBytes());
+
+            // A Mac player connects and sends as the others do.
+            net.ClearSocketConnect();
+            Application.platform = RuntimePlatform.OSXPlayer;
+            Assert.Equal(CONNECT_STATE.CON_SUCC, State(Connect()));
+            net.SendMessage(1236, body);
+            Assert.Equal(1236u, Await(CONNECT_TYPE.MSG).servantname);
         }
 
         [Fact]

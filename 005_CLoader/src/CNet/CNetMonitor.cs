@@ -282,7 +282,7 @@ namespace CNet
                     return false;
                 }
             }
-            else if (Application.isEditor || Application.platform == RuntimePlatform.WindowsPlayer || Application.platform == RuntimePlatform.Android)
+            else if (Application.isEditor || Application.platform == RuntimePlatform.WindowsPlayer || Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.LinuxPlayer || Application.platform == RuntimePlatform.Android)
             {
                 Blocking = false;
                 try
@@ -328,6 +328,7 @@ namespace CNet
 			catch (System.Exception ex1)
 			{
 				Debug.Log("CSocket CloseAll catch1 : " + ex1.Message);
+				Close();
             }         
             try
 			{
@@ -518,6 +519,7 @@ namespace CNet
 			CSocket socket = null;
 
 			ArrayList closeArray = new ArrayList();
+			object[] sockets = new object[0];
 
             bool ret = false;
 
@@ -528,9 +530,13 @@ namespace CNet
 				try
 				{
 					closeArray.Clear();
-					for (int i = 0; i < m_lstSockets.Count; i++)
+					lock (m_lstSockets)
 					{
-						socket = (CSocket)m_lstSockets[i];
+						sockets = m_lstSockets.ToArray();
+					}
+					for (int i = 0; i < sockets.Length; i++)
+					{
+						socket = (CSocket)sockets[i];
 						if (socket.state == 2)
 						{
 							if (!socket.Connected && !IsSocketConnected(socket))
@@ -600,7 +606,7 @@ namespace CNet
                 catch (SocketException se)
 				{
                     Debug.LogError("CNetMonitor 异常 errcode: " + se.SocketErrorCode + " : " + se.Message);
-                    foreach (CSocket s in m_lstSockets.ToArray())
+                    foreach (CSocket s in sockets)
 					{
 						CloseSocket(s);
 					}
@@ -808,10 +814,11 @@ namespace CNet
 				if (!socket.ConnectSocket(m_strIp, nPort))
 				{
                     Debug.LogError("CNetMonitor ConnectSocket error : " + m_strIp + " " + nPort);
+					socket.Close();
 					return false;
                 }
             }
-            else if (Application.isEditor || Application.platform == RuntimePlatform.WindowsPlayer || Application.platform == RuntimePlatform.Android)
+            else if (Application.isEditor || Application.platform == RuntimePlatform.WindowsPlayer || Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.LinuxPlayer || Application.platform == RuntimePlatform.Android)
             {
                 string serverPorts = nPort.ToString();
                 string newServerIp = "";
@@ -834,6 +841,7 @@ namespace CNet
 				if (!socket.ConnectSocket(m_strIp, nPort))
 				{
                     Debug.LogError("CNetMonitor ConnectSocket error : " + m_strIp + " " + nPort);
+					socket.Close();
 					return false;
                 }
             }
