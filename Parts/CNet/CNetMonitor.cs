@@ -55,17 +55,17 @@ namespace CNet
 
 		public bool IsTimeOut()
 		{
-			if (m_state != 1)
+			if (m_state != SOCKET_STATE.WAITING)
 			{
 				return false;
 			}
 
 			if (CNetUtil.getMs() - m_lastExecTime > m_connectTimeout)
 			{
-				m_state = -1;
+				m_state = SOCKET_STATE.CLOSED;
 				m_errmsg = "Connect TimeOut";
 
-				SendState(100, 2);
+				SendState(CONNECT_TYPE.ING, CONNECT_STATE.CON_TIMEOUT);
 
 				return true;
 			}
@@ -75,7 +75,7 @@ namespace CNet
 
 		public int IsConnected()
 		{
-			if (m_state != 1)
+			if (m_state != SOCKET_STATE.WAITING)
 			{
 				return m_state;
 			}
@@ -87,10 +87,10 @@ namespace CNet
 			else
 			if (Poll(1, SelectMode.SelectWrite))
 			{
-				m_state = 2;
+				m_state = SOCKET_STATE.OPENED;
 			}
 			else
-			if ((m_state == 1) && (CNetUtil.getMs() - m_lastExecTime > m_connectTimeout))
+			if ((m_state == SOCKET_STATE.WAITING) && (CNetUtil.getMs() - m_lastExecTime > m_connectTimeout))
 			{
 				m_errmsg = "Connect TimeOut";
 			}
@@ -140,7 +140,7 @@ namespace CNet
 				{
 					Debug.LogError("收协议，包体长度超出网络缓存：" + n);
 					cacheBuf = null;
-					m_state = -1;
+					m_state = SOCKET_STATE.CLOSED;
 					m_errmsg = "Packet Size Invalid";
 					return 0;
 				}
@@ -174,7 +174,7 @@ namespace CNet
 
                 cdp.WriteBytes(byteData);
 
-                AddRecvMessage(101, cdp);
+                AddRecvMessage(CONNECT_TYPE.MSG, cdp);
 
                 if (n + PACKET_HEADER_SIZE == cacheBuf.Length)
                 {
@@ -239,10 +239,10 @@ namespace CNet
 		/// <param name="nPort">服务器与客户端通信端口</param>
 		public bool ConnectSocket(string strIP, int nPort, int nTimeOutSecs = 10)
 		{
-			if (m_state != 0)
+			if (m_state != SOCKET_STATE.INVALID)
 			{
 				m_errmsg = "the socket has used";
-				SendState(100,1);
+				SendState(CONNECT_TYPE.ING, CONNECT_STATE.CON_FAIL);
 				return false;
 			}
 
@@ -271,14 +271,14 @@ namespace CNet
                     // for non-blocking sockets a 10035, 10036 or 10037 exception can be ignored and means that the connection is still ongoing        
                     if (ex.ErrorCode == 10035 || ex.ErrorCode == 10036 || ex.ErrorCode == 10037)
                     {
-                        m_state = 1;
-                        SendState(100,0);
+                        m_state = SOCKET_STATE.WAITING;
+                        SendState(CONNECT_TYPE.ING, CONNECT_STATE.CON_SUCC);
                         return true;
                     }
 
-                    m_state = -1;
+                    m_state = SOCKET_STATE.CLOSED;
                     m_errmsg = ex.Message;
-                    SendState(100,1);
+                    SendState(CONNECT_TYPE.ING, CONNECT_STATE.CON_FAIL);
                     return false;
                 }
             }
@@ -299,21 +299,21 @@ namespace CNet
                     // for non-blocking sockets a 10035, 10036 or 10037 exception can be ignored and means that the connection is still ongoing
                     if (ex.ErrorCode == 10035 || ex.ErrorCode == 10036 || ex.ErrorCode == 10037)
                     {
-                        m_state = 1;
-                        SendState(100,0);
+                        m_state = SOCKET_STATE.WAITING;
+                        SendState(CONNECT_TYPE.ING, CONNECT_STATE.CON_SUCC);
                         return true;
                     }
 
-                    m_state = -1;
+                    m_state = SOCKET_STATE.CLOSED;
                     m_errmsg = ex.Message;
-                    SendState(100,1);
+                    SendState(CONNECT_TYPE.ING, CONNECT_STATE.CON_FAIL);
                     return false;
                 }
             }
 
-            m_state = 2;
+            m_state = SOCKET_STATE.OPENED;
 
-			SendState(100,0);
+			SendState(CONNECT_TYPE.ING, CONNECT_STATE.CON_SUCC);
 			return true;
 		}
 
@@ -342,9 +342,9 @@ namespace CNet
             
 			if (pSendLost)
 			{
-				m_state = -1;
+				m_state = SOCKET_STATE.CLOSED;
 				m_errmsg = "Connection Closed";
-				SendState(102,1,address,port);
+				SendState(CONNECT_TYPE.LOSE, CONNECT_STATE.LOSE_DIS,address,port);
 			}
 		}
 
@@ -537,7 +537,7 @@ namespace CNet
 					for (int i = 0; i < sockets.Length; i++)
 					{
 						socket = (CSocket)sockets[i];
-						if (socket.state == 2)
+						if (socket.state == SOCKET_STATE.OPENED)
 						{
 							if (!socket.Connected && !IsSocketConnected(socket))
 							{
@@ -577,7 +577,7 @@ namespace CNet
                             }
                         }
 						else
-						if (socket.state == 1)
+						if (socket.state == SOCKET_STATE.WAITING)
 						{
 							if (socket.IsTimeOut() && !IsSocketConnected(socket))
 							{
@@ -585,14 +585,14 @@ namespace CNet
                                 closeArray.Add(socket);
                             }
 							else
-							if (socket.IsConnected() != 2 && !IsSocketConnected(socket))
+							if (socket.IsConnected() != SOCKET_STATE.OPENED && !IsSocketConnected(socket))
 							{
                                 Debug.LogError("CNetworkMonitor isConnected != OPENED");
                                 closeArray.Add(socket);
                             }
                         }
 						else
-						if (socket.state == -1)
+						if (socket.state == SOCKET_STATE.CLOSED)
 						{
                             closeArray.Add(socket);
                         }
