@@ -21,29 +21,25 @@ namespace CAStar {
                 return null;
             }
 
-            List<Vector3> turnPoints = path;
-            int len = turnPoints.Count;
-
-            for (int i = len - 1; i >= 0; i--)
+            for (int i = path.Count - 1; i >= 0; i--)
             {
                 for (int j = 0; j <= i - 2; j++)
                 {
-                    if (floydCrossAble(turnPoints[i],turnPoints[j]))
+                    if (floydCrossAble(path[i],path[j]))
                     {
                         for (int t = i - 1; t > j; t--)
                         {
-                            turnPoints.RemoveAt(t);
+                            path.RemoveAt(t);
                         }
 
                         // After the loop's i-- the scan resumes at j.
                         i = j + 1;
-                        len = turnPoints.Count;
                         break;
                     }
                 }
             }
 
-            return turnPoints;
+            return path;
         }
 
         private static bool floydCrossAble(Vector3 n1, Vector3 n2)

@@ -300,7 +300,7 @@ namespace CLoader
                     syncBundleRefs[path] += 1;
                     
                     //类型推导
-                    string addressableName = assetName.ToLower(); ;
+                    string addressableName = assetName.ToLower();
                     // Only a bare file name is resolved against the bundle; a name with a
                     // directory is passed to LoadAsset unchanged.
                     if (Path.GetFileName(addressableName) == addressableName)

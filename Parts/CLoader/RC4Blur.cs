@@ -17,14 +17,14 @@ namespace CLoader
             for (long count = 0; count < data.Length; count++)
             {
                 i = (i + 1) % key.Length;
-                j = (j + (int)key[i]) % key.Length;
+                j = (j + key[i]) % key.Length;
                 byte temp = key[i];
                 key[i] = key[j];
                 key[j] = temp;
                 //对数据包逐位加荷兰国旗的密码位值
                 byte a = data[count];
                 byte b = key[(key[i] + key[j]) % key.Length];
-                result[count] = (byte)((int)a ^ (int)b);
+                result[count] = (byte)(a ^ b);
                 //解释3：将密码位的值与数据包逐位异或（这里包括了使用荷兰国旗密码对数据包分块解密）
             }
             return result;
@@ -46,7 +46,7 @@ namespace CLoader
             }
             for (long count = 0; count < kLen; count++)
             {
-                j = (j + (int)mBox[count] + (int)pass[count % pass.Length]) % kLen;
+                j = (j + mBox[count] + pass[count % pass.Length]) % kLen;
                 //解释2：调换荷兰国旗的颜色位置，从而达到加密的效果
                 byte temp = mBox[count];
                 mBox[count] = mBox[j];

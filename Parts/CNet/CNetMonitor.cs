@@ -153,10 +153,7 @@ namespace CNet
                 m_readMS.Write(cacheBuf, 0, (int)n + PACKET_HEADER_SIZE);
                 m_readMS.Seek(0, SeekOrigin.Begin);
 
-                byte[] byteData = null;
-                CDataPackage cdp = null;
-
-                cdp = CByteBufferPool.getInstance().popDp();
+                CDataPackage cdp = CByteBufferPool.getInstance().popDp();
                 cdp.serialno = m_binReader.ReadUInt32();
                 cdp.servantname = m_binReader.ReadUInt32();
                 cdp.size = m_binReader.ReadUInt32();
@@ -166,7 +163,7 @@ namespace CNet
                     Debug.Log("收协议：" + cdp.servantname + " 数据包长度等于0:" + cdp.size);
                 }
 
-                byteData = m_binReader.ReadBytes((int)cdp.size);
+                byte[] byteData = m_binReader.ReadBytes((int)cdp.size);
                 if (byteData.Length != (int)cdp.size)
                 {
                     Debug.LogError("收协议，实际长度与包体长度不相等：byteData.Length=" + byteData.Length + " (int)cdp.size=" + (int)cdp.size + " cdp.size=" + cdp.size);
