@@ -44,7 +44,7 @@ namespace CLoader
 
         int m_maxLoading = 5;
 
-        int loadingNum;
+        int deferredNum;
 
         List<string> m_loadingAssets = new List<string>();
 
@@ -562,13 +562,13 @@ namespace CLoader
                     }
                     else if (m_loadingAssets.Contains(loaderInfo.name))
                     {
-                        loadingNum++;
+                        deferredNum++;
                         // After more than 100 * m_maxLoading consecutive deferrals (500 with the
                         // default 5), the load is started anyway so the queue cannot stall; this
                         // start takes a slot and marks the name as any other does.
-                        if (loadingNum > 100 * m_maxLoading)
+                        if (deferredNum > 100 * m_maxLoading)
                         {
-                            loadingNum = 0;
+                            deferredNum = 0;
                             m_curLoading++;
                             m_loadingAssets.Add(loaderInfo.name);
                             StartCoroutine(LoadAssetBundleAsyn(loaderInfo));
@@ -582,7 +582,7 @@ namespace CLoader
                     {
                         // Any fresh start resets the deferral counter, so only a long unbroken run
                         // of deferrals forces a start.
-                        loadingNum = 0;
+                        deferredNum = 0;
                         m_curLoading++;
                         // The name is marked as loading so that same-name requests wait and
                         // RecycleLoaderInfo holds back the entry until it finishes.

@@ -31,7 +31,7 @@ namespace CLoader
         /// Parent for objects that must outlive scene loads; kept apart from mUsingGoTrans, which
         /// is not marked DontDestroyOnLoad.
         /// </summary>
-        private Transform mUsingGoTrans2;
+        private Transform mUsingGoTransDontDestroy;
 
         /// <summary>
         /// 永久缓存(不会被删除，个数有限)
@@ -121,13 +121,13 @@ namespace CLoader
             Transform tParent = null;
             if (isDontDestory)
             {
-                if (mUsingGoTrans2 == null)
+                if (mUsingGoTransDontDestroy == null)
                 {
                     GameObject goU = new GameObject("UsingGoContainerExp");
                     GameObject.DontDestroyOnLoad(goU);
-                    mUsingGoTrans2 = goU.transform;
+                    mUsingGoTransDontDestroy = goU.transform;
                 }
-                tParent = mUsingGoTrans2;
+                tParent = mUsingGoTransDontDestroy;
             }
 
             go.transform.parent = tParent;

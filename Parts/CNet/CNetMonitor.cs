@@ -179,9 +179,9 @@ namespace CNet
                 }
                 else
                 {
-                    byte[] NewbufRecubit = new byte[cacheBuf.Length - n - PACKET_HEADER_SIZE];
-                    Array.Copy(cacheBuf, n + PACKET_HEADER_SIZE, NewbufRecubit, 0, cacheBuf.Length - n - PACKET_HEADER_SIZE);
-                    cacheBuf = NewbufRecubit;
+                    byte[] restBuf = new byte[cacheBuf.Length - n - PACKET_HEADER_SIZE];
+                    Array.Copy(cacheBuf, n + PACKET_HEADER_SIZE, restBuf, 0, cacheBuf.Length - n - PACKET_HEADER_SIZE);
+                    cacheBuf = restBuf;
                 }
             }
 			return recvlen;
@@ -700,9 +700,9 @@ namespace CNet
 			string ipv6Addr = "";
 			try
 			{
-				IPAddress[] Address = Dns.GetHostEntry(nHostString).AddressList;
+				IPAddress[] addresses = Dns.GetHostEntry(nHostString).AddressList;
 
-				foreach (var item in Address)
+				foreach (var item in addresses)
 				{
 					if (item.AddressFamily == AddressFamily.InterNetwork)
 					{

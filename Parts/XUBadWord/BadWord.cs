@@ -19,7 +19,7 @@ namespace XUBadWord
 
         static System.Collections.Hashtable node = new System.Collections.Hashtable(1000);
 
-        static StringBuilder sbCache1 = new StringBuilder(1000), sbCache2 = new StringBuilder(1000);
+        static StringBuilder sbMatch = new StringBuilder(1000), sbResult = new StringBuilder(1000);
 
         public static void AddWord(string word)
         {
@@ -62,7 +62,7 @@ namespace XUBadWord
             {
                 return content;
             }
-            sbCache2.Clear();
+            sbResult.Clear();
             char c;
             char nc;
             int i;
@@ -75,11 +75,11 @@ namespace XUBadWord
                 nodeMap.TryGetValue(c, out node);
                 if (node == null)
                 {
-                    sbCache2.Append(c);
+                    sbResult.Append(c);
                     continue;
                 }
-                sbCache1.Clear();
-                sbCache1.Append(c);
+                sbMatch.Clear();
+                sbMatch.Append(c);
                 while (node != null)
                 {
                     if (i < len - 1)
@@ -88,38 +88,38 @@ namespace XUBadWord
                         o = node[nc];
                         if (o != null && o is System.Collections.Hashtable)
                         {
-                            sbCache1.Append(nc);
+                            sbMatch.Append(nc);
                             node = (System.Collections.Hashtable)o;
                             i++;
                             continue;
                         }
                     }
-                    if (sbCache1.Length > 1)
+                    if (sbMatch.Length > 1)
                     {
                         do
                         {
-                            o = node[sbCache1.ToString()];
+                            o = node[sbMatch.ToString()];
                             if (o != null && o is string)
                             {
-                                for (int z = 0; z < sbCache1.Length; z++)
+                                for (int z = 0; z < sbMatch.Length; z++)
                                 {
-                                    sbCache2.Append(FLAG_DIRTY);
+                                    sbResult.Append(FLAG_DIRTY);
                                 }
                                 // Resume after the matched word; the for loop's x++ moves past it.
                                 x = i;
                                 break;
                             }
-                            if (sbCache1.Length <= 1)
+                            if (sbMatch.Length <= 1)
                             {
                                 // At length 1, c has been reset to the first collected character,
                                 // so the original character is kept and the scan moves on by one.
-                                sbCache2.Append(c);
+                                sbResult.Append(c);
                                 break;
                             }
-                            sbCache1.Remove(sbCache1.Length - 1, 1);
+                            sbMatch.Remove(sbMatch.Length - 1, 1);
                             // Each character has exactly one table, so backing off can jump
                             // straight to the table of the new last character.
-                            c = sbCache1[sbCache1.Length - 1];
+                            c = sbMatch[sbMatch.Length - 1];
                             node = nodeMap[c];
                             i--;
                         } while (true);
@@ -127,24 +127,24 @@ namespace XUBadWord
                     }
                     // Single-character case: the character is only a match if a one-letter word
                     // was added.
-                    o = node[sbCache1.ToString()];
+                    o = node[sbMatch.ToString()];
                     if (o != null && o is string)
                     {
-                        for (int z = 0; z < sbCache1.Length; z++)
+                        for (int z = 0; z < sbMatch.Length; z++)
                         {
-                            sbCache2.Append(FLAG_DIRTY);
+                            sbResult.Append(FLAG_DIRTY);
                         }
                         x = i;
                     }
                     else
                     {
-                        sbCache2.Append(c);
+                        sbResult.Append(c);
                     }
 
                     break;
                 }
             }
-            return sbCache2.ToString();
+            return sbResult.ToString();
         }
 
         /// <summary>
@@ -169,8 +169,8 @@ namespace XUBadWord
                 {
                     continue;
                 }
-                sbCache1.Clear();
-                sbCache1.Append(c);
+                sbMatch.Clear();
+                sbMatch.Append(c);
                 while (node != null)
                 {
                     if (i < len - 1)
@@ -179,33 +179,33 @@ namespace XUBadWord
                         o = node[nc];
                         if (o != null && o is System.Collections.Hashtable)
                         {
-                            sbCache1.Append(nc);
+                            sbMatch.Append(nc);
                             node = (System.Collections.Hashtable)o;
                             i++;
                             continue;
                         }
                     }
-                    if (sbCache1.Length > 1)
+                    if (sbMatch.Length > 1)
                     {
                         do
                         {
-                            o = node[sbCache1.ToString()];
+                            o = node[sbMatch.ToString()];
                             if (o != null && o is string)
                             {
                                 return true;
                             }
-                            if (sbCache1.Length <= 1)
+                            if (sbMatch.Length <= 1)
                             {
                                 break;
                             }
-                            sbCache1.Remove(sbCache1.Length - 1, 1);
-                            c = sbCache1[sbCache1.Length - 1];
+                            sbMatch.Remove(sbMatch.Length - 1, 1);
+                            c = sbMatch[sbMatch.Length - 1];
                             node = nodeMap[c];
                             i--;
                         } while (true);
                         break;
                     }
-                    o = node[sbCache1.ToString()];
+                    o = node[sbMatch.ToString()];
                     if (o != null && o is string)
                     {
                         return true;

@@ -23,16 +23,16 @@ namespace ZenriNor
 
         private static Hashtable node = new Hashtable(1000);
 
-        private static StringBuilder sbCache1 = new StringBuilder(1000);
+        private static StringBuilder sbMatch = new StringBuilder(1000);
 
-        private static StringBuilder sbCache2 = new StringBuilder(1000);
+        private static StringBuilder sbResult = new StringBuilder(1000);
 
         public static void Clear()
         {
             nodeMap?.Clear();
             node?.Clear();
-            sbCache1?.Clear();
-            sbCache2?.Clear();
+            sbMatch?.Clear();
+            sbResult?.Clear();
         }
 
         public static void AddWord(string word, string translate)
@@ -74,7 +74,7 @@ namespace ZenriNor
             // stored words must use the same escaped form to match them.
             content = EscapeAtSign(content);
 
-            sbCache2.Clear();
+            sbResult.Clear();
             int i, len = content.Length;
             for (int index = 0; index < len; index++)
             {
@@ -87,12 +87,12 @@ namespace ZenriNor
                 //字库里和该字相关的children为空，则直接将其保留。
                 if (node == null)
                 {
-                    sbCache2.Append(lastChar);
+                    sbResult.Append(lastChar);
                 }
                 else
                 {
-                    sbCache1.Clear();
-                    sbCache1.Append(lastChar);
+                    sbMatch.Clear();
+                    sbMatch.Append(lastChar);
 
                     while (node != null)
                     {
@@ -103,7 +103,7 @@ namespace ZenriNor
                             object nextNode = node[nextChar];
                             if (nextNode != null && nextNode is Hashtable)
                             {
-                                sbCache1.Append(nextChar);
+                                sbMatch.Append(nextChar);
                                 node = nextNode as Hashtable;
                                 i++;
                                 continue;
@@ -111,29 +111,29 @@ namespace ZenriNor
                         }
 
                         //向下一个字无法查找，则开始反向查找最大长度的词库。
-                        if (sbCache1.Length > 1)
+                        if (sbMatch.Length > 1)
                         {
                             while (true)
                             {
-                                string word = sbCache1.ToString();
+                                string word = sbMatch.ToString();
 
                                 object translate = node[word];
                                 if (translate != null && translate is string)
                                 {
-                                    sbCache2.Append(translate);
+                                    sbResult.Append(translate);
                                     // The outer loop's own increment then moves past the last
                                     // matched character.
                                     index = i;
                                     break;
                                 }
 
-                                if (sbCache1.Length > 1)
+                                if (sbMatch.Length > 1)
                                 {
                                     //翻译失败，去掉词库中的最后一个字重新尝试
-                                    sbCache1.Remove(sbCache1.Length - 1, 1);
+                                    sbMatch.Remove(sbMatch.Length - 1, 1);
 
                                     //回退i的查找下标
-                                    lastChar = sbCache1[sbCache1.Length - 1];
+                                    lastChar = sbMatch[sbMatch.Length - 1];
                                     // Backing up uses the shared table of the new last character,
                                     // since the chain keeps no per-word path.
                                     node = nodeMap[lastChar];
@@ -145,7 +145,7 @@ namespace ZenriNor
                                     // This appends only the character that started the match;
                                     // every other character tried is read again by the next outer
                                     // pass.
-                                    sbCache2.Append(lastChar);
+                                    sbResult.Append(lastChar);
                                     break;
                                 }
                             }
@@ -154,16 +154,16 @@ namespace ZenriNor
                         else
                         {
                             //node必定不为null
-                            string word = sbCache1.ToString();
+                            string word = sbMatch.ToString();
                             object translate = node[word];
                             if (translate != null && translate is string)
                             {
-                                sbCache2.Append(translate);
+                                sbResult.Append(translate);
                                 index = i;
                             }
                             else
                             {
-                                sbCache2.Append(lastChar);
+                                sbResult.Append(lastChar);
                             }
                             break;
                         }
@@ -171,7 +171,7 @@ namespace ZenriNor
                 }
             }
 
-            return UnescapeAtSign(sbCache2.ToString());
+            return UnescapeAtSign(sbResult.ToString());
         }
 
         public static string EscapeAtSign(string unescapedStr) => unescapedStr.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
