@@ -343,15 +343,7 @@ namespace CLoader
                     }
                     target = GetObject(asset, isClone);
 
-                    syncBundleRefs[path] -= 1;
-                    if (syncBundleRefs[path] == 0)
-                    {
-                        // Unload(false) frees the bundle but keeps assets already loaded from it,
-                        // so the cached asset stays usable.
-                        syncBundles[path].Unload(false);
-                        syncBundles.Remove(path);
-                        syncBundleRefs.Remove(path);
-                    }
+                    ReleaseSyncBundle(path);
 
                 }
                 else
@@ -364,14 +356,27 @@ namespace CLoader
                 // On any exception the error is logged, the call's count is given back and the
                 // method returns null.
                 DebugLog("LoadSync(); AssetBundle at path: " + path + "is can not be load", LogType.Error);
-                if (syncBundleRefs.ContainsKey(path) && --syncBundleRefs[path] == 0)
+                if (syncBundleRefs.ContainsKey(path))
                 {
-                    syncBundles[path].Unload(false);
-                    syncBundles.Remove(path);
-                    syncBundleRefs.Remove(path);
+                    ReleaseSyncBundle(path);
                 }
             }
             return target as T;
+        }
+
+        /// <summary>
+        /// Gives back one call's count on a sync bundle and unloads the bundle when none is left.
+        /// </summary>
+        void ReleaseSyncBundle(string path)
+        {
+            if (--syncBundleRefs[path] == 0)
+            {
+                // Unload(false) frees the bundle but keeps assets already loaded from it,
+                // so the cached asset stays usable.
+                syncBundles[path].Unload(false);
+                syncBundles.Remove(path);
+                syncBundleRefs.Remove(path);
+            }
         }
 
         /// <summary>
